@@ -19,7 +19,6 @@ using System.Xml.Linq;
 
 using Tooler;
 using RFC;
-using CADModel;
 
 namespace DFN3DModel
 {
@@ -890,7 +889,7 @@ namespace DFN3DModel
 
 					// Non-rectangular shapes are fitted to the quad's outline after the box test,
 					// so that test always uses the rectangle's corners.
-					m = Shape == ShapeType.RECTANGULAR ? m : FitShapeAsMesh(Shape, polyliner, p, size1, size2);
+					m = Shape == ShapeType.QUAD ? m : FitShapeAsMesh(Shape, polyliner, p, size1, size2);
 
 					if (!m.IsValid())
 						continue;
@@ -903,7 +902,7 @@ namespace DFN3DModel
 				}
 				else
 				{
-					m = Shape == ShapeType.RECTANGULAR ? m : FitShapeAsMesh(Shape, polyliner, p, size1, size2);
+					m = Shape == ShapeType.QUAD ? m : FitShapeAsMesh(Shape, polyliner, p, size1, size2);
 					if (m.IsValid())
 						meshPolygons.Add(m);
 				}

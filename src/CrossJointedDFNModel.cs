@@ -9,7 +9,7 @@
  * lists. Those part lists drive the aggregate display geometry, the joint count and the
  * per-property grouping returned by GetTessellatedEntities.
  */
-using Aux = DFNModel.DFNLibrary;
+using Aux = DFN3DModel.Aux;
 using devDept.Graphics;
 using devDept.Eyeshot;
 using devDept.Eyeshot.Entities;
@@ -22,9 +22,9 @@ using System.Linq;
 using System.Collections.Concurrent;
 using System.Drawing;
 using RFC;
+using Tooler;
 using Sci=MathNet.Numerics.Statistics;
-using DFN = DFNModel.DFNLibrary;
-using DFNModel;
+using DFN = DFN3DModel.Aux;
 using MathNet.Numerics;
 using static System.TupleExtensions;
 

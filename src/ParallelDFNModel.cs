@@ -807,7 +807,7 @@ namespace DFN3DModel
                         // touches the box.
                         if (!_ParentModel.ClipDFNsToBoundingBox)
                         {
-                            mesh = Shape == ShapeType.POLYGON ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
+                            mesh = Shape == ShapeType.QUAD ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
                             var pm = mesh;
                             if (pm.IsValid())
                                 pl.Add(pm);
@@ -815,7 +815,7 @@ namespace DFN3DModel
                             continue;
                         }
 
-                        var (contained, outside) = Aux.ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
+                        var (contained, outside) = ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
                         var wholey_inside = contained;
 
                         // A fracture with every corner outside the box is skipped. Fully inside,
@@ -828,7 +828,7 @@ namespace DFN3DModel
                         }
 
 
-                        mesh = Shape == ShapeType.POLYGON ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
+                        mesh = Shape == ShapeType.QUAD ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
                         if (!mesh.IsValid())
                         {
                             x += d_dim_b;
@@ -913,7 +913,7 @@ namespace DFN3DModel
 
                         if (!_ParentModel.ClipDFNsToBoundingBox)
                         {
-                            mesh = Shape == ShapeType.POLYGON ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
+                            mesh = Shape == ShapeType.QUAD ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
                             var pm = mesh;
                             if (pm.IsValid())
                                 pl.Add(pm);
@@ -921,7 +921,7 @@ namespace DFN3DModel
                             continue;
                         }
 
-                        (bool contained, bool outside) = Aux.ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
+                        (bool contained, bool outside) = ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
                         var wholey_inside = contained;
 
                         if (outside)
@@ -930,7 +930,7 @@ namespace DFN3DModel
                             continue;
                         }
                             
-                        mesh = Shape == ShapeType.POLYGON ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
+                        mesh = Shape == ShapeType.QUAD ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
                         if (!mesh.IsValid())
                         {
                             x += d_dim_b;

@@ -10,10 +10,8 @@ using devDept.Geometry;        // for Point3D, Vector3D, Plane and Transformatio
 
 using System.Xml.Linq;
 using RFC;
-using RFCCore3D;
 using System.Drawing;
 using MathNet.Numerics.Distributions;
-using CADModel;
 using Tooler;
 
 namespace DFN3DModel
@@ -356,7 +354,7 @@ namespace DFN3DModel
         protected Region FitShape(ShapeType shape, Region r, double xlen, double ylen)
         {
             // Polygons are returned as given, without regenerating vertices.
-            if (shape == ShapeType.POLYGON)
+            if (shape == ShapeType.QUAD)
                 return r;
 
             if (r.Vertices == null)
@@ -421,7 +419,7 @@ namespace DFN3DModel
                             return r;
                         }
                     }
-                case ShapeType.POLYGON:
+                case ShapeType.QUAD:
                 default:
                     return r;
             }

@@ -6,7 +6,6 @@ using devDept.Eyeshot.Entities;
 using devDept.Geometry;
 using devDept.Graphics;
 
-using RFCCore3D;
 using RFC;
 
 using Tooler;
