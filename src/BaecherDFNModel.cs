@@ -424,11 +424,12 @@ namespace DFN3DModel
 				double X = rnd.NextDouble();
 				double co = Math.Acos(cosCo);
 				double i_a = X * 2.0 * Math.PI;
-				// The mean orientation becomes the two angles of the rotation M. Example: MeanDip
-				// 36 and MeanDipDir 135 give _lat = 216 degrees and _long = -45 degrees, both in
-				// radians; _lat is wrapped back by one turn if it passes 2π.
-				double _lat = d3.Utility.DegToRad(MeanDip + 180.0);
-				double _long = d3.Utility.DegToRad(90.0 - MeanDipDir);
+				// The mean orientation becomes the two angles of the rotation M: _lat the azimuth
+				// and _long the elevation of the mean pole. Example: MeanDip 36 and MeanDipDir 135
+				// give _lat = 315 degrees and _long = 54 degrees, both in radians; _lat is wrapped
+				// back by one turn if it passes 2π.
+				double _lat = d3.Utility.DegToRad(MeanDipDir + 180.0);
+				double _long = d3.Utility.DegToRad(90.0 - MeanDip);
 				if (_lat > M_TWOPI)
 					_lat -= M_TWOPI;
 

@@ -29,7 +29,7 @@ namespace DFN3DModel
 
 		protected DFNSetModel _ParentModel;
 
-		protected IList<Entity> _Geometry;
+		protected IList<Entity> _Geometry = new List<Entity>();
 
 		protected int _NumberOfJoints;
         
