@@ -126,6 +126,8 @@ namespace DFN3DModel
 				}
 			}
 			_NumberOfJoints = xData.Item("NumberOfJoints", NumberOfJoints);
+			_PropertyColor = Color.FromArgb(xData.Item("PropertyColor_R", _PropertyColor.R),
+				xData.Item("PropertyColor_G", _PropertyColor.G), xData.Item("PropertyColor_B", _PropertyColor.B));
 
 			// The BoxMax reads reuse x, y and z. If BoxMin is (1,2,3) and the BoxMax keys are
 			// missing, BoxMax becomes (1,2,3).
@@ -163,13 +165,20 @@ namespace DFN3DModel
 				}
 			}
 			xData.Item("NumberOfJoints", _NumberOfJoints);
+			xData.Item("PropertyColor_R", _PropertyColor.R);
+			xData.Item("PropertyColor_G", _PropertyColor.G);
+			xData.Item("PropertyColor_B", _PropertyColor.B);
 
-			xData.Item("BoxMin_X", BoxMin.X);
-			xData.Item("BoxMin_Y", BoxMin.Y);
-			xData.Item("BoxMin_Z", BoxMin.Z);
-			xData.Item("BoxMax_X", BoxMax.X);
-			xData.Item("BoxMax_Y", BoxMax.Y);
-			xData.Item("BoxMax_Z", BoxMax.Z);
+			// A model without geometry (the placeholders) has no box to write.
+			if (BoxMin != null && BoxMax != null)
+			{
+				xData.Item("BoxMin_X", BoxMin.X);
+				xData.Item("BoxMin_Y", BoxMin.Y);
+				xData.Item("BoxMin_Z", BoxMin.Z);
+				xData.Item("BoxMax_X", BoxMax.X);
+				xData.Item("BoxMax_Y", BoxMax.Y);
+				xData.Item("BoxMax_Z", BoxMax.Z);
+			}
 
 			return xData;
         }

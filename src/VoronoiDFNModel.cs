@@ -51,7 +51,7 @@ namespace DFN3DModel
 
         public override void TruncateGeometry()
         {
-            throw new NotImplementedException();
+
         }
 
         /// <summary>
@@ -74,15 +74,13 @@ namespace DFN3DModel
         public override void fromXML(XObjectElement xData, XDocumentWithMetadata xDoc)
         {
             base.fromXML(xData, xDoc);
-
-            throw new NotImplementedException();
         }
 
         public override XObjectElement toXML(XObjectElement xData, XDocumentWithMetadata xDoc)
         {
             base.toXML(xData, xDoc);
 
-            throw new NotImplementedException();
+            return xData;
         }
     }
 }
