@@ -39,8 +39,6 @@ namespace RFC
             return element.Annotation<XObjectElement>() ?? new XObjectElement(element);
         }
 
-        public string Name { get { return (string)Element.Attribute("Name"); } }
-
         public string ValueType
         {
             get { return (string)Element.Attribute("ValueType"); }
