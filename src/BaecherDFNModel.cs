@@ -672,51 +672,51 @@ namespace DFN3DModel
 			// Built from the source's sampler; this line requires s._XYZ_DM to be set.
 			_XYZ_DM = new TriVariateUniformDistributionModel(s._XYZ_DM);
 
-			// Each list is cleared and refilled, so the copy has the source's count and order;
-			// points are rebuilt as new Point3D values.
-			_Location_Samples.Clear();
+			// Each list is replaced by a new one and refilled, so the copy has the source's count
+			// and order; points are rebuilt as new Point3D values.
+			_Location_Samples = new List<d3.Point3D>();
 			foreach (d3.Point3D p in s._Location_Samples)
 			{
 				_Location_Samples.Add(new d3.Point3D(p.X, p.Y, p.Z));
 			}
 
-			_Length2_Samples.Clear();
+			_Length2_Samples = new List<double>();
 			foreach (double v in s._Length2_Samples)
 			{
 				_Length2_Samples.Add(v);
 			}
 
-			_Length1_Samples.Clear();
+			_Length1_Samples = new List<double>();
 			foreach (double v in s._Length1_Samples)
 			{
 				_Length1_Samples.Add(v);
 			}
 
-			_Dip_Samples.Clear();
+			_Dip_Samples = new List<double>();
 			foreach (double v in s._Dip_Samples)
 			{
 				_Dip_Samples.Add(v);
 			}
 
-			_DipDir_Samples.Clear();
+			_DipDir_Samples = new List<double>();
 			foreach (double v in s._DipDir_Samples)
 			{
 				_DipDir_Samples.Add(v);
 			}
 
-			_Fisher_Dip_Samples.Clear();
+			_Fisher_Dip_Samples = new List<double>();
 			foreach (double v in s._Fisher_Dip_Samples)
 			{
 				_Fisher_Dip_Samples.Add(v);
 			}
 
-			_Fisher_DipDir_Samples.Clear();
+			_Fisher_DipDir_Samples = new List<double>();
 			foreach (double v in s._Fisher_DipDir_Samples)
 			{
 				_Fisher_DipDir_Samples.Add(v);
 			}
 
-			_Angle_Samples.Clear();
+			_Angle_Samples = new List<double>();
 			foreach (double v in s._Angle_Samples)
 			{
 				_Angle_Samples.Add(v);

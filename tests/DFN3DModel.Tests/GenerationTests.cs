@@ -97,6 +97,20 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void Baecher_Clone_OnAnotherSet_KeepsTheSourceFractures()
+        {
+            var b = new BaecherDFNModel(NewSet(), "B");
+            var other = NewSet();
+            var clone = (BaecherDFNModel)b.Clone(other);
+            Assert.Equal(b.NumberOfJoints, clone.NumberOfJoints);
+            Assert.Equal(VerticesOf(b).Select(p => (p.X, p.Y, p.Z)), VerticesOf(clone).Select(p => (p.X, p.Y, p.Z)));
+
+            // The clone's own samples rebuild the same fractures.
+            clone.UpdateGeometry();
+            Assert.Equal(VerticesOf(b).Select(p => (p.X, p.Y, p.Z)), VerticesOf(clone).Select(p => (p.X, p.Y, p.Z)));
+        }
+
+        [Fact]
         public void Parallel_Default_IsInfinitePlanesSpacedAlongTheDipNormal()
         {
             var set = NewSet();
