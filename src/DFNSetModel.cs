@@ -240,6 +240,19 @@ namespace DFN3DModel
 		{
 			base.fromXML(xData, xDoc);
 
+			// The box is read before the members, so each stochastic member takes the saved box
+			// as its outer box.
+			double x = 0, y = 0, z = 0;
+			x = xData.Item("BoxMin_X", x);
+			y = xData.Item("BoxMin_Y", y);
+			z = xData.Item("BoxMin_Z", z);
+			BoxMin = new Point3D(x, y, z);
+
+			x = xData.Item("BoxMax_X", x);
+			y = xData.Item("BoxMax_Y", y);
+			z = xData.Item("BoxMax_Z", z);
+			BoxMax = new Point3D(x, y, z);
+
 			xData.Item("_DFNItemsCount", 0);
 			_DFNItems.Clear();
 
@@ -296,17 +309,6 @@ namespace DFN3DModel
 			g = xData.Item("DefaultPropertyColor_G", g);
 			// Alpha is not saved; FromArgb with three bytes gives a fully opaque colour.
 			DefaultPropertyColor = System.Drawing.Color.FromArgb(r, g, b);
-
-			double x = 0, y = 0, z = 0;
-			x = xData.Item("BoxMin_X", x);
-			y = xData.Item("BoxMin_Y", y);
-			z = xData.Item("BoxMin_Z", z);
-			BoxMin = new Point3D(x, y, z);
-
-			x = xData.Item("BoxMax_X", x);
-			y = xData.Item("BoxMax_Y", y);
-			z = xData.Item("BoxMax_Z", z);
-			BoxMax = new Point3D(x, y, z);
 		}
 
 		public override XObjectElement toXML(XObjectElement xData, XDocumentWithMetadata xDoc)

@@ -94,6 +94,22 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void Load_GivesMembersTheSavedBox_SoAResizeClipsToTheNewBox()
+        {
+            var set = new DFNSetModel("Set", "P1", Color.Red, new Point3D(0, 0, 0), new Point3D(20, 20, 10));
+            set.AddDFN(new BaecherDFNModel(set, "B"));
+            set.AddDFN(new ParallelDFNModel(set, "P"));
+            set.AddDFN(new CrossJointedDFNModel(set, "C"));
+            Assert.True(DFNIO.SaveDFN(new List<ToolData> { set }, Project));
+
+            var loaded = LoadOne(Project);
+            loaded.SetBoundingBox(new Point3D(0, 0, 0), new Point3D(15, 15, 8), true);
+            Assert.All(loaded.DFNItems, m => Assert.All(GenerationTests.VerticesOf(m),
+                v => Assert.True(v.X <= 15 + 1e-9 && v.Y <= 15 + 1e-9 && v.Z <= 8 + 1e-9)));
+            Assert.All(loaded.DFNItems, m => Assert.NotEmpty(m.Geometry));
+        }
+
+        [Fact]
         public void Load_WithoutToolData_GivesNothing_AndWithoutEntities_StillReadsTheToolData()
         {
             var project = new StagedProject();
