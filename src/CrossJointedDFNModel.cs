@@ -900,7 +900,7 @@ namespace DFN3DModel
                     // Extend first section to parent box
                     if (!regions.Any() && 0 < i && i < _Spacing_Samples.Count)
                     {
-                        var sec_planeB = Aux.TranslatePlane(plane, _Spacing_Samples[i - 1]);
+                        var sec_planeB = Aux.TranslatePlane(plane, _Spacing_Samples[i - 1] - _OuterBoxMin.Z);
                         var regionB = new Region(secs.ToList(), sec_planeB);
                         regionB.Regen(tol);
                         regions.Add(regionB);

@@ -200,6 +200,24 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void CrossJointed_BeddingPlanes_FollowTheBoxMinimumZ()
+        {
+            IEnumerable<double> BeddingHeights(double z0)
+            {
+                var set = new DFNSetModel("Set", "P1", Color.Red, new Point3D(0, 0, z0), new Point3D(20, 20, z0 + 11));
+                var c = new CrossJointedDFNModel(set, "C");
+                foreach (var dm in new[] { c.Bedding_DM, c.CrossJoint1_DM, c.CrossJoint2_DM })
+                    dm.ChangeDistributionType(UnivariateDistributionType.NONE);
+                c.RefreshGeometry();
+                return c.Geometry[0].Vertices.Select(p => Math.Round(p.Z - z0, 6)).Distinct().OrderBy(h => h);
+            }
+
+            var atZero = BeddingHeights(0).ToList();
+            Assert.Equal(1.652, atZero[0], 3);
+            Assert.Equal(atZero, BeddingHeights(2.5));
+        }
+
+        [Fact]
         public void Set_ResizeCloneAndExport()
         {
             var set = NewSet();
