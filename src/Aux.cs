@@ -95,14 +95,15 @@ namespace DFN3DModel
         }
 
         /// <summary>
-        /// The regions, each contour wound counter-clockwise about its plane's normal and
-        /// regenerated at tol.
+        /// Copies of the regions, each contour wound counter-clockwise about its plane's normal and
+        /// regenerated at tol; the input regions are not changed.
         /// </summary>
         public static IList<Region> GetOrientedPolygons(IList<Region> regions, double tol)
         {
             var res = new List<Region>(regions.Count);
-            foreach (var r in regions)
+            foreach (var src in regions)
             {
+                var r = src.Clone() as Region;
                 var v = r.Vertices;
                 var n = r.Plane.AxisZ;
                 // Newell's sum gives twice the signed area vector of the contour.
