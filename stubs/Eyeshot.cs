@@ -17,7 +17,6 @@ namespace devDept.Eyeshot
     {
         public Block(string name) { Name = name; }
         public string Name { get; private set; }
-        public IList<Entity> Entities { get; } = new List<Entity>();
     }
 
     public class Layer
@@ -55,5 +54,5 @@ namespace devDept.Graphics
 
 namespace devDept.Serialization
 {
-    public enum serializationType { Compressed, Uncompressed }
+    public enum serializationType { Compressed }
 }

@@ -110,7 +110,7 @@ namespace devDept.Eyeshot.Translators
 
     public class ReadAutodesk
     {
-        public enum hatchImportType { Detailed, Simplified }
+        public enum hatchImportType { Detailed }
 
         public ReadAutodesk(string fileName, string password, bool fixErrors, hatchImportType hatches)
         {
@@ -145,9 +145,9 @@ namespace devDept.Eyeshot.Translators
         }
 
         /// <summary>
-        /// ASCII DXF: the LAYER table, the 3DFACE meshes of each BLOCK, and the 3DFACE and INSERT
-        /// entities of the ENTITIES section, in file order. Hatches, materials and all other
-        /// objects are not read.
+        /// ASCII DXF: the LAYER table, the names of the BLOCKs, and the 3DFACE and INSERT entities
+        /// of the ENTITIES section, in file order. Hatches, materials and all other objects are not
+        /// read.
         /// </summary>
         public void DoWork()
         {
@@ -156,7 +156,6 @@ namespace devDept.Eyeshot.Translators
             if (records == null) return;
 
             var entities = new List<Entity>();
-            var all = new List<Entity>();
             string section = null;
             Block block = null;
             foreach (var r in records)
@@ -175,21 +174,11 @@ namespace devDept.Eyeshot.Translators
                     if (block != null && !Blocks.Contains(block.Name)) Blocks.Add(block);
                     block = null;
                 }
-                else if (section == "BLOCKS" && r.Type == "3DFACE" && block != null)
-                {
-                    var m = Face(r);
-                    block.Entities.Add(m);
-                    all.Add(m);
-                }
                 else if (section == "ENTITIES" && (r.Type == "3DFACE" || r.Type == "INSERT"))
-                {
-                    Entity e = r.Type == "3DFACE" ? Face(r) : (Entity)Attributes(new BlockReference(r.Point(10), r.Get(2)), r);
-                    entities.Add(e);
-                    all.Add(e);
-                }
+                    entities.Add(r.Type == "3DFACE" ? Face(r) : (Entity)Attributes(new BlockReference(r.Point(10), r.Get(2)), r));
             }
             // By-layer colours are filled once every layer is known.
-            foreach (var e in all.Where(e => e.ColorMethod == colorMethodType.byLayer))
+            foreach (var e in entities.Where(e => e.ColorMethod == colorMethodType.byLayer))
                 e.Color = Layers.Contains(e.LayerName) ? Layers[e.LayerName].Color : Aci(7);
             Entities = entities.ToArray();
         }

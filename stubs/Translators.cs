@@ -12,9 +12,9 @@ using devDept.Serialization;
 
 namespace devDept.Eyeshot.Translators
 {
-    public enum contentType { Binary_OneFilePerBlock, Geometry }
+    public enum contentType { Binary_OneFilePerBlock }
 
-    public enum linearUnitsType { Meters, Millimeters }
+    public enum linearUnitsType { Meters }
 
     public class WriteFileParams
     {
