@@ -1,5 +1,5 @@
 // Stand-in for the CAD library's file readers: OBJ, STL (ASCII and binary) and ASCII DXF, read
-// into plain meshes, block references, layers and blocks. DWG is binary and is not read by this
+// into plain meshes, block references, layers, blocks and materials. DWG is binary and is not read by this
 // stand-in: a .dwg file, or any file that is not ASCII DXF, gives no entities.
 using System;
 using System.Collections.Generic;
@@ -145,9 +145,9 @@ namespace devDept.Eyeshot.Translators
         }
 
         /// <summary>
-        /// ASCII DXF: the LAYER table, the names of the BLOCKs, and the 3DFACE and INSERT entities
-        /// of the ENTITIES section, in file order. Hatches, materials and all other objects are not
-        /// read.
+        /// ASCII DXF: the LAYER table, the names of the BLOCKs, the 3DFACE and INSERT entities of
+        /// the ENTITIES section, in file order, and the MATERIAL objects of the OBJECTS section.
+        /// Hatches and all other objects are not read.
         /// </summary>
         public void DoWork()
         {
@@ -176,6 +176,8 @@ namespace devDept.Eyeshot.Translators
                 }
                 else if (section == "ENTITIES" && (r.Type == "3DFACE" || r.Type == "INSERT"))
                     entities.Add(r.Type == "3DFACE" ? Face(r) : (Entity)Attributes(new BlockReference(r.Point(10), r.Get(2)), r));
+                else if (section == "OBJECTS" && r.Type == "MATERIAL" && r.Get(1) != null && !Materials.Contains(r.Get(1)))
+                    Materials.Add(new devDept.Graphics.Material(r.Get(1), TrueColor(r.Get(90) ?? "0")));
             }
             // By-layer colours are filled once every layer is known.
             foreach (var e in entities.Where(e => e.ColorMethod == colorMethodType.byLayer))
@@ -233,10 +235,11 @@ namespace devDept.Eyeshot.Translators
 
         private static int Int(string s) { return int.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture); }
 
+        /// <summary>A code 420 or MATERIAL code 90 value (unsigned 32-bit): its low three bytes are red, green and blue.</summary>
         private static Color TrueColor(string value)
         {
-            int rgb = Int(value);
-            return Color.FromArgb(255, (rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255);
+            long rgb = long.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
+            return Color.FromArgb(255, (int)((rgb >> 16) & 255), (int)((rgb >> 8) & 255), (int)(rgb & 255));
         }
 
         private static readonly int[][] _Aci =

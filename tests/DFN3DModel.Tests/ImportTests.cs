@@ -101,6 +101,18 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void ImportDXF_ColoursALayerNamedLikeAMaterialWithItsAmbientColour()
+        {
+            // Code 90: 0xC2 in the high byte, then red 200, green 30, blue 40.
+            var dxf = "0\nSECTION\n2\nTABLES\n0\nTABLE\n2\nLAYER\n0\nLAYER\n2\nJ\n62\n1\n0\nLAYER\n2\nK\n62\n5\n0\nENDTAB\n0\nENDSEC\n" +
+                      "0\nSECTION\n2\nENTITIES\n" + Face("J", 0, 0) + Face("K", 2, 0) + "0\nENDSEC\n" +
+                      $"0\nSECTION\n2\nOBJECTS\n0\nMATERIAL\n1\nJ\n90\n{0xC2C81E28u}\n0\nENDSEC\n0\nEOF\n";
+            Assert.True(DFNImport.ImportDXFDWG(Write("m.dxf", dxf), new Vector3D(), out var groups));
+            Assert.Equal(new[] { ("J", Color.FromArgb(255, 200, 30, 40)), ("K", Color.FromArgb(255, 0, 0, 255)) },
+                groups.Select(g => (g.Name, g.Colour)));
+        }
+
+        [Fact]
         public void Import_WithoutFaces_Fails()
         {
             Assert.False(DFNImport.ImportOBJ(Write("v.obj", "v 0 0 0\nv 1 0 0\nv 1 1 0\n"), new Vector3D(), out var none));
