@@ -58,12 +58,17 @@ static class Program
         {
             var file = args[1];
             var offset = new Vector3D(0, 0, 0);
-            IList<Entity> meshes;
+            IList<Entity> meshes = null;
+            IList<DFNImport.DXFDWGLayerData> groups = null;
             bool ok = DFNImport.IsFileType(file, ".obj") ? DFNImport.ImportOBJ(file, offset, out meshes)
                 : DFNImport.IsFileType(file, ".stl") ? DFNImport.ImportSTL(file, offset, out meshes)
-                : ImportDXF(file, offset, out meshes);
+                : DFNImport.ImportDXFDWG(file, offset, out groups);
             if (!ok)
                 Console.WriteLine($"No fractures read from {file}");
+            else if (groups != null)
+                // One imported model per DXF group: a model exports only its first entity.
+                foreach (var g in groups)
+                    set.AddDFN(new ImportDFNModel(set, g.Name, g.MeshEntities, g.Blocks, g.NumberOfFractures, joint.ID, g.Colour));
             else
                 set.AddDFN(new ImportDFNModel(set, Path.GetFileName(file), meshes, null, meshes.OfType<Mesh>().Sum(m => m.SplitDisjoint().Length),
                     joint.ID, set.DefaultPropertyColor));
@@ -78,12 +83,5 @@ static class Program
         foreach (var loaded in loadedProject.Tools.OfType<DFNSetModel>())
             Print(loaded, loadedProject);
         return 0;
-    }
-
-    static bool ImportDXF(string file, Vector3D offset, out IList<Entity> meshes)
-    {
-        var ok = DFNImport.ImportDXFDWG(file, offset, out var groups);
-        meshes = groups.SelectMany(g => g.MeshEntities).ToList();
-        return ok;
     }
 }
