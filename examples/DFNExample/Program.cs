@@ -75,7 +75,7 @@ static class Program
         }
         Print(set, project);
 
-        var projectFile = Path.Combine(args[0], "example.rs3");
+        var projectFile = Path.Combine(args[0], "example.prj");
         Console.WriteLine($"Saved: {DFNIO.SaveDFN(new List<ToolData> { set }, projectFile)} ({DFNIO.GetDFNToolDataFileLocation(projectFile)})");
         var loadedProject = new Project();
         DFNIO.LoadDFNIntoProject(loadedProject, projectFile);

@@ -21,7 +21,7 @@ namespace DFN3DModel.Tests
         }
 
         private readonly string _Dir = Directory.CreateTempSubdirectory().FullName;
-        private string Project { get { return Path.Combine(_Dir, "model.rs3"); } }
+        private string Project { get { return Path.Combine(_Dir, "model.prj"); } }
 
         public void Dispose() { Directory.Delete(_Dir, true); }
 
