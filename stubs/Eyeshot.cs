@@ -1,9 +1,7 @@
 // Stand-in for the Eyeshot CAD library's viewport, blocks, layers and materials (devDept.Eyeshot,
 // devDept.Graphics, devDept.Serialization). Model is a plain stand-in for the viewport: Unlock
 // checks and grants nothing.
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using devDept.Eyeshot.Entities;
 
 namespace devDept.Eyeshot
 {

@@ -1,6 +1,6 @@
 // Stand-in for the CAD library's file readers: OBJ, STL (ASCII and binary) and ASCII DXF, read
-// into plain meshes, block references, layers, blocks and materials. DWG is binary and is not read by this
-// stand-in: a .dwg file, or any file that is not ASCII DXF, gives no entities.
+// into plain meshes, block references, layers, blocks and materials. DWG is binary and is not read
+// by this stand-in: a .dwg file, or any file that is not ASCII DXF, gives no entities.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
