@@ -37,6 +37,11 @@ namespace DFN3DModel
         {
             GetDFNPropertyFromID(proj, id, out InterfaceData jprop);
 
+            // With no property in the library there is no colour to take, so the models' default
+            // colour is given.
+            if (jprop == null)
+                return ColourManagement.ConvertColour(System.Windows.Media.Colors.Magenta);
+
             return ColourManagement.ConvertColour(jprop.Colour); 
         }
 

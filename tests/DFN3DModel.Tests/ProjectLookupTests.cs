@@ -32,6 +32,10 @@ namespace DFN3DModel.Tests
 
             Assert.Equal(System.Drawing.Color.FromArgb(255, 40, 50, 60), AuxCADProject.GetDFNPropertyColorFromID(project, "J2"));
             Assert.Equal(System.Drawing.Color.FromArgb(168, 10, 20, 30), AuxCADProject.DefaultTransparency(unknown.Colour));
+
+            // An empty library gives the models' default colour.
+            project.PropertyLibrary.Clear();
+            Assert.Equal(System.Drawing.Color.FromArgb(255, 255, 0, 255), AuxCADProject.GetDFNPropertyColorFromID(project, "J2"));
         }
 
         [Theory]
