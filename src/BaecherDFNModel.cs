@@ -410,13 +410,13 @@ namespace DFN3DModel
 				// Draws the cosine of the angle from the mean pole as 1 + ln(1 - Y)/k. Because Y
 				// is in [0, 1), the log is never positive, so only values below -1 are rejected
 				// and redrawn. The IY > 0 check keeps ln(0) out. Example: k = 5 and Y = 0.5 give
-				// cosCo ≈ 0.861, so co ≈ 30.6 degrees.
+				// cosCo ≈ 0.861, so co ≈ 30.6 degrees. k = 0 is the uniform limit, 1 - 2Y.
 				while (cosCo < -1.0 || 1.0 < cosCo)
 				{
 					double Y = rnd.NextDouble();
 					double IY = 1.0 - Y;
 					if (IY > 0.0)
-						cosCo = Math.Log(IY) / k + 1.0;
+						cosCo = k == 0.0 ? 1.0 - 2.0 * Y : Math.Log(IY) / k + 1.0;
 				}
 
 				// A uniform X gives a uniform azimuth around the mean pole, so the spread is

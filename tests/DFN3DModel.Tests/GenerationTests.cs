@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using DFN3DModel;
 using devDept.Eyeshot.Entities;
 using devDept.Geometry;
@@ -72,6 +73,15 @@ namespace DFN3DModel.Tests
             var dips = Pieces(b).Select(m => Utility.RadToDeg(Math.Acos(Math.Abs(Normal(m, m.Triangles[0]).Z)))).ToList();
             Assert.InRange(dips.Average(), meanDip - 4, meanDip + 4);
             Assert.True(dips.Max() - dips.Min() > 1);
+        }
+
+        [Fact]
+        public void Baecher_Fisher_ZeroConcentration_SpreadsDipsOverTheSphere()
+        {
+            var b = new BaecherDFNModel(NewSet(), "B") { OrientationDistType = OrientationDistributionType.FISHER, FisherK = 0 };
+            Assert.True(Task.Run(b.RefreshGeometry).Wait(TimeSpan.FromSeconds(30)));
+            var dips = Pieces(b).Select(m => Utility.RadToDeg(Math.Acos(Math.Abs(Normal(m, m.Triangles[0]).Z)))).ToList();
+            Assert.True(dips.Min() < 20 && dips.Max() > 70);
         }
 
         [Theory]
