@@ -292,7 +292,8 @@ namespace DFN3DModel
             {
                 _Spacing_Samples.Clear();
 
-                for (double v = z_min; v < z_max; v += Spacing)
+                // A spacing of zero or less would never move forward, so it gives no planes.
+                for (double v = z_min; Spacing > 0 && v < z_max; v += Spacing)
                     _Spacing_Samples.Add(v);
             }
 

@@ -144,6 +144,14 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void Parallel_ZeroSpacing_GivesNoPlanes()
+        {
+            var p = new ParallelDFNModel(NewSet(), "P") { Spacing = 0 };
+            Assert.True(Task.Run(p.RefreshGeometry).Wait(TimeSpan.FromSeconds(30)));
+            Assert.Empty(p.Geometry);
+        }
+
+        [Fact]
         public void Parallel_FinitePlanes_AreQuadsLaidWithPersistenceGaps()
         {
             var p = new ParallelDFNModel(NewSet(), "P") { IsInfinitePlane = false };
