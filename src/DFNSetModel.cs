@@ -252,6 +252,7 @@ namespace DFN3DModel
 			y = xData.Item("BoxMax_Y", y);
 			z = xData.Item("BoxMax_Z", z);
 			BoxMax = new Point3D(x, y, z);
+			ClipDFNsToBoundingBox = xData.Item("ClipDFNsToBoundingBox", ClipDFNsToBoundingBox);
 
 			xData.Item("_DFNItemsCount", 0);
 			_DFNItems.Clear();
@@ -346,6 +347,7 @@ namespace DFN3DModel
 			xData.Item("BoxMax_X", BoxMax.X);
 			xData.Item("BoxMax_Y", BoxMax.Y);
 			xData.Item("BoxMax_Z", BoxMax.Z);
+			xData.Item("ClipDFNsToBoundingBox", ClipDFNsToBoundingBox);
 			return xData;
 		}
 
@@ -366,6 +368,7 @@ namespace DFN3DModel
 			var dother = other as DFNSetModel;
 			DefaultPropertyID = dother.DefaultPropertyID;
 			DefaultPropertyColor = dother.DefaultPropertyColor;
+			ClipDFNsToBoundingBox = dother.ClipDFNsToBoundingBox;
 
 			// Members are rebuilt through type-specific copy constructors with this set as parent.
 			// Stochastic types not listed, and other non-imported types, are not copied.

@@ -110,6 +110,22 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void SaveLoadAndCopy_KeepClippingOff_SoAClipStillTrims()
+        {
+            var set = GenerationTests.NewSet();
+            set.AddDFN(new BaecherDFNModel(set, "B"));
+            set.SetBoundingBox(new Point3D(-5, -5, -5), new Point3D(15, 15, 15), false);
+            Assert.True(DFNIO.SaveDFN(new List<ToolData> { set }, Project));
+
+            foreach (var other in new[] { LoadOne(Project), new DFNSetModel(set, false) })
+            {
+                Assert.Contains(GenerationTests.VerticesOf(other.DFNItems[0]), v => !GenerationTests.Inside(v, -5, 15));
+                other.DoClipToBoundingBox();
+                Assert.All(GenerationTests.VerticesOf(other.DFNItems[0]), v => Assert.True(GenerationTests.Inside(v, -5, 15)));
+            }
+        }
+
+        [Fact]
         public void Load_WithoutToolData_GivesNothing_AndWithoutEntities_StillReadsTheToolData()
         {
             var project = new StagedProject();
