@@ -723,7 +723,8 @@ namespace DFN3DModel
         protected IList<IList<double>> fromXML_ListListDouble(XObjectElement xData, string xml_tag)
         {
             // Key names must match toXML_ListListDouble: the count under the tag, the sublist
-            // sizes under "_num_i" + i, and the values under "_v" + i + j.
+            // sizes under "_num_i" + i, and the values under "_v" + i + "_" + j. Files written
+            // before the "_" was added are read through the joined key.
             var count = xData.Item(xml_tag, 0);
             IList<IList<double>> vals_list = new List<IList<double>>(count);
             for (var i = 0; i < count; i++)
@@ -732,7 +733,8 @@ namespace DFN3DModel
                 var sublist_vals_i = new List<double>(count_i);
                 for (var j = 0; j < count_i; j++)
                 {
-                    var v = xData.Item(xml_tag + "_v" + i.ToString() + j.ToString(), 0.0);
+                    var v = xData.Item(xml_tag + "_v" + i.ToString() + "_" + j.ToString(),
+                        xData.Item(xml_tag + "_v" + i.ToString() + j.ToString(), 0.0));
                     sublist_vals_i.Add(v);
                 }
                 vals_list.Add(sublist_vals_i);
@@ -749,14 +751,15 @@ namespace DFN3DModel
                 xData.Item(xml_tag + "_num_i" + i.ToString(), vals[i].Count);
                 for (var j = 0; j < vals[i].Count(); j++)
                 {
-                    xData.Item(xml_tag + "_v" + i.ToString() + j.ToString(), vals[i][j]);
+                    xData.Item(xml_tag + "_v" + i.ToString() + "_" + j.ToString(), vals[i][j]);
                 }
             }
         }
         protected IList<IList<IList<double>>> fromXML_ListListListDouble(XObjectElement xData, string xml_tag)
         {
             // Key names must match toXML_ListListListDouble: counts under "_num_i" + i and
-            // "_num_ij" + i + j, and values under "_v" + i + j + k.
+            // "_num_ij" + i + "_" + j, and values under "_v" + i + "_" + j + "_" + k. Files
+            // written before the "_" was added are read through the joined keys.
             var count = xData.Item(xml_tag, 0);
             IList<IList<IList<double>>> vals_list = new List<IList<IList<double>>>(count);
             for (int i = 0; i < count; i++)
@@ -765,11 +768,13 @@ namespace DFN3DModel
                 var sublist_vals_i = new List<IList<double>>(count_i);
                 for (var j = 0; j < count_i; j++)
                 {
-                    var count_ij = xData.Item(xml_tag + "_num_ij" + i.ToString()+j.ToString(), 0);
+                    var count_ij = xData.Item(xml_tag + "_num_ij" + i.ToString() + "_" + j.ToString(),
+                        xData.Item(xml_tag + "_num_ij" + i.ToString()+j.ToString(), 0));
                     var sublist_vals_ij = new List<double>(count_ij);
                     for (var k = 0; k < count_ij; k++)
                     {
-                        var v = xData.Item(xml_tag + "_v" + i.ToString()+j.ToString()+k.ToString(), 0.0);
+                        var v = xData.Item(xml_tag + "_v" + i.ToString() + "_" + j.ToString() + "_" + k.ToString(),
+                            xData.Item(xml_tag + "_v" + i.ToString()+j.ToString()+k.ToString(), 0.0));
                         sublist_vals_ij.Add(v);
                     }
                     sublist_vals_i.Add(sublist_vals_ij);
@@ -786,10 +791,10 @@ namespace DFN3DModel
                 xData.Item(xml_tag + "_num_i" + i.ToString(), vals[i].Count);
                 for (var j = 0; j < vals[i].Count(); j++)
                 {
-                    xData.Item(xml_tag + "_num_ij" + i.ToString()+j.ToString(), vals[i][j].Count);
+                    xData.Item(xml_tag + "_num_ij" + i.ToString() + "_" + j.ToString(), vals[i][j].Count);
                     for (var k = 0; k < vals[i][j].Count(); k++)
                     {
-                        xData.Item(xml_tag + "_v" + i.ToString()+j.ToString()+k.ToString(), vals[i][j][k]);
+                        xData.Item(xml_tag + "_v" + i.ToString() + "_" + j.ToString() + "_" + k.ToString(), vals[i][j][k]);
                     }
                 }
             }

@@ -47,6 +47,11 @@ namespace DFN3DModel.Tests
             p.Dimension1_DM.ChangeDistributionType(UnivariateDistributionType.UNIFORM);
             p.RefreshGeometry();
             var c = new CrossJointedDFNModel(set, "C");
+            // Short cross-joint steps give more than ten rows and columns, so sample keys need
+            // their indices kept apart.
+            foreach (var dm in new[] { c.CrossJoint1_DM, c.CrossJoint2_DM })
+                dm.AddOrSet(UnivariateDistributionType.UNIFORM, new UnivariateParameters(0.8, 0.3, 0.3, 0.3));
+            c.RefreshGeometry();
             c.SetCrossJ1Property("P2", Color.FromArgb(255, 0, 0, 255));
             var quad = new Mesh(new[] { new Point3D(1, 1, 5), new Point3D(4, 1, 5), new Point3D(4, 4, 5), new Point3D(1, 4, 5) },
                 new[] { new IndexTriangle(0, 1, 2), new IndexTriangle(0, 2, 3) });
