@@ -1077,7 +1077,9 @@ namespace DFN3DModel
                     {
                         cj_meshes.Add(lm1c);
                     }
-                    else if (!ClipCrossJoint(lm1Next, out var lm1cNext))
+                    // The next line is only tested here: it is clipped and classified as this
+                    // line on the next row.
+                    else if (ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, lm1Next.Vertices).Item2)
                     {
                         dV += dir;
                         continue;

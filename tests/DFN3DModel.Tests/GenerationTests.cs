@@ -192,6 +192,9 @@ namespace DFN3DModel.Tests
         {
             var c = new CrossJointedDFNModel(NewSet(), "C");
             Assert.Equal(3, c.Geometry.Count);
+            // Each joint is classified once, so no part repeats a triangle.
+            foreach (Mesh m in c.Geometry)
+                Assert.Equal(m.Triangles.Length, m.Triangles.Select(t => m.Vertices[t.V1] + ";" + m.Vertices[t.V2] + ";" + m.Vertices[t.V3]).Distinct().Count());
             Assert.Equal(111, c.GetAppliedPropertyCombination());
             Assert.Equal(new[] { DFNModel.DFNPartType.BEDDING, DFNModel.DFNPartType.CROSSJOINT1, DFNModel.DFNPartType.CROSSJOINT2 },
                 Assert.Single(c.GetTessellatedEntities()).Item3);
