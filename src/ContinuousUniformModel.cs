@@ -84,9 +84,8 @@ namespace DFN3DModel
         public void UpdateMin(double min) {
             Min = min;
             if (Min > Max) return;
-            // Takes the upper bound from U rather than Max, so U changes only at the end being
-            // edited.
-            U = new ContinuousUniform(min, U.UpperBound);
+            // Takes the upper bound from Max, not U, since U is stale after a crossed update.
+            U = new ContinuousUniform(min, Max);
         }
         /// <summary>
         /// Change the maximum of the ContinuousUniform.
@@ -94,7 +93,7 @@ namespace DFN3DModel
         public void UpdateMax(double max) {
             Max = max;
             if (Min > Max) return;
-            U = new ContinuousUniform(U.LowerBound, max);
+            U = new ContinuousUniform(Min, max);
         }
         /// <summary>
         /// Change the minimum of the ContinuousUniform with

@@ -74,6 +74,18 @@ namespace DFN3DModel.Tests
             Assert.Empty(d.GetTruncatedSamples(0));
         }
 
+        [Fact]
+        public void Uniform_BoundUpdatesAfterACrossedOne_SampleTheStoredRange()
+        {
+            var u = new ContinuousUniformModel(5, 2, 3);
+            u.UpdateMax(2);
+            u.UpdateMin(1);
+            Assert.Equal((1.0, 2.0), (u.U.LowerBound, u.U.UpperBound));
+            u.UpdateMin(4);
+            u.UpdateMax(6);
+            Assert.Equal((4.0, 6.0), (u.U.LowerBound, u.U.UpperBound));
+        }
+
         [Theory, MemberData(nameof(AllTypes))]
         public void XmlRoundTripThroughAFile_RestoresTheSelectedTypeAndItsParameters(UnivariateDistributionType t)
         {
