@@ -823,7 +823,8 @@ namespace DFN3DModel
 
                 var m = Aux.ConcatMeshes(mesh_list);
                 m.LayerName = this.Name;
-                m.ColorMethod = colorMethodType.byLayer;
+                // The three parts share one layer, so each shows its own colour.
+                m.ColorMethod = colorMethodType.byEntity;
                 m.Color = color;
                 _Geometry.Add(m);
             }

@@ -202,6 +202,9 @@ namespace DFN3DModel.Tests
             c.SetCrossJ1Property("P2", Color.Blue);
             c.SetCrossJ2Property("P3", Color.Green);
             Assert.Equal(123, c.GetAppliedPropertyCombination());
+            c.UpdateProperties();
+            Assert.Equal(new[] { (colorMethodType.byEntity, Color.Red), (colorMethodType.byEntity, Color.Blue), (colorMethodType.byEntity, Color.Green) },
+                c.Geometry.Select(g => (g.ColorMethod, g.Color)));
             var parts = c.GetTessellatedEntities();
             Assert.Equal(new[] { "P1", "P2", "P3" }, parts.Select(t => t.Item2));
             // Bedding is horizontal; the cross joints stand across X and across Y.
