@@ -76,8 +76,9 @@ namespace DFN3DModel
         /// <returns></returns>
         public bool CanTruncate(Point3D bmin, Point3D bmax)
         {
-            // Both flags are false when _OuterBox is null, but _OuterBox.BoxSize below is read
-            // without a null check.
+            // Without a box there is nothing to truncate.
+            if (_OuterBox == null)
+                return false;
             var (min_is_smaller, max_is_bigger) = IsExtentsOK(bmin, bmax);
 
             // Corners closer than tol count as the same point. A box with a 100 diagonal gives tol

@@ -242,6 +242,15 @@ namespace DFN3DModel.Tests
         }
 
         [Fact]
+        public void Set_Resize_SkipsAMemberWithoutABox()
+        {
+            var set = new DFNSetModel("Set", "P1", Color.Red, new Point3D(1, 1, 1), new Point3D(1, 1, 1));
+            set.AddDFN(new VenezianoDFNModel(set, "V"));
+            set.SetBoundingBox(new Point3D(1, 1, 1), new Point3D(1, 1, 1), true);
+            Assert.Empty(set.DFNItems[0].Geometry);
+        }
+
+        [Fact]
         public void Set_ResizeCloneAndExport()
         {
             var set = NewSet();
