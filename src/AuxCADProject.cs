@@ -48,13 +48,13 @@ namespace DFN3DModel
         public static double EPSILON_15 = 1E-15;
 
         /// <summary>
-        /// The 1e-15 nudge makes exact halves round up instead of to even. For example, 0.125 with
-        /// n = 2 gives 0.13 rather than 0.12.
+        /// Exact halves round up, not to even. For example, 0.125 with n = 2 gives 0.13 rather than
+        /// 0.12. The 1e-15 nudge lifts decimals stored just below a half, such as 0.285.
         /// </summary>
         public static double RoundToDecimalPlaces(double d, int n)
         {
             double de = Math.Pow(10, n);
-            double rounded = Math.Round((d + EPSILON_15) * de) / de;
+            double rounded = Math.Floor((d + EPSILON_15) * de + 0.5) / de;
 
             return rounded;
         }
