@@ -301,18 +301,19 @@ namespace DFN3DModel
             // From here on the list holds only the re-classified surviving meshes.
             _CrossJoints = truncatedMesh;
 
+            // With no survivor the display is emptied too, so it matches the emptied parts.
+            _Geometry.Clear();
             if (_CrossJoints.Any())
             {
-                _Geometry.Clear();
                 ConstructAggregateGeometry();
                 UpdateBoxCorners();
                 if (_ParentModel.BoxMin == null || _ParentModel.BoxMax == null)
                     _ParentModel.UpdateBoxCorners();
-                // The joint count is the number of part meshes, not of input meshes: one mesh can
-                // add up to three parts.
-                _NumberOfJoints = _BeddingPart.Count() +
-                    _CJ1Part.Count() + _CJ2Part.Count();
             }
+            // The joint count is the number of part meshes, not of input meshes: one mesh can
+            // add up to three parts.
+            _NumberOfJoints = _BeddingPart.Count() +
+                _CJ1Part.Count() + _CJ2Part.Count();
 
             return;
         }
