@@ -794,7 +794,7 @@ namespace DFN3DModel
 			_Polygons_As_Mesh = CreatePolygons();
 
 			// With no polygons, _Geometry stays as the caller left it, and the joint count and
-			// derived frequency keep their earlier values.
+			// derived frequency become 0.
 			if (_Polygons_As_Mesh.Any())
 			{
 				ConstructAggregateGeometry();
@@ -804,22 +804,22 @@ namespace DFN3DModel
 				{
 					_ParentModel.UpdateBoxCorners();
 				}
-				_NumberOfJoints = _Polygons_As_Mesh.Count;
+			}
+			_NumberOfJoints = _Polygons_As_Mesh.Count;
 
-				// Same derivation as in TruncateGeometry: whichever frequency was not the input is
-				// recomputed from the polygon count.
-				if (FractureFreqType == FractureFrequencyType.P30_FractureDensity)
-				{
-					d3.Size3D volB = _OuterBox.BoxSize;
-					double volume = volB.X * volB.Y * volB.Z;
-					P32FractureIntensity = (_NumberOfJoints * Dimension1_DM.Distribution.Mean * Dimension2_DM.Distribution.Mean) / volume;
-				}
-				else if (FractureFreqType == FractureFrequencyType.P32_FractureIntensity)
-				{
-					d3.Size3D volB = _OuterBox.BoxSize;
-					double volume = volB.X * volB.Y * volB.Z;
-					P30FractureDensity = _NumberOfJoints / volume;
-				}
+			// Same derivation as in TruncateGeometry: whichever frequency was not the input is
+			// recomputed from the polygon count.
+			if (FractureFreqType == FractureFrequencyType.P30_FractureDensity)
+			{
+				d3.Size3D volB = _OuterBox.BoxSize;
+				double volume = volB.X * volB.Y * volB.Z;
+				P32FractureIntensity = (_NumberOfJoints * Dimension1_DM.Distribution.Mean * Dimension2_DM.Distribution.Mean) / volume;
+			}
+			else if (FractureFreqType == FractureFrequencyType.P32_FractureIntensity)
+			{
+				d3.Size3D volB = _OuterBox.BoxSize;
+				double volume = volB.X * volB.Y * volB.Z;
+				P30FractureDensity = _NumberOfJoints / volume;
 			}
 		}
 

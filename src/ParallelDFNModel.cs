@@ -638,8 +638,9 @@ namespace DFN3DModel
                 CreateInfinitePlanes().Select(p => p.ConvertToMesh(tol, Mesh.natureType.Smooth)).ToList() :
                 !IsDimensionStochastic ? CreatePolygons() : CreatePolygonsStochastic();
 
-            // The box corners and the joint count change only when at least one fracture was made.
-            // The parent corners are filled in only if it has none yet.
+            // The box corners change only when at least one fracture was made; the joint count
+            // always follows the new fractures. The parent corners are filled in only if it has
+            // none yet.
             if (_Polygons_As_Mesh.Any())
             {
                 ConstructAggregateGeometry();
@@ -647,8 +648,8 @@ namespace DFN3DModel
                 UpdateBoxCorners();
                 if (_ParentModel.BoxMin == null || _ParentModel.BoxMax == null)
                     _ParentModel.UpdateBoxCorners();
-                _NumberOfJoints = _Polygons_As_Mesh.Count;
             }
+            _NumberOfJoints = _Polygons_As_Mesh.Count;
         }
 
         /// <summary>
