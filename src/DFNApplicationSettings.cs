@@ -54,7 +54,7 @@ namespace DFN3DModel
 		public void UpdateLocation(Point3D pt)
 		{
 			// A clone is stored so later edits to the caller's point do not move this location.
-			LocationSmCoords = (pt as Point3D).Clone() as Point3D;
+			LocationSmCoords = pt.Clone() as Point3D;
 		}
 	}
 

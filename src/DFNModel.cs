@@ -203,7 +203,7 @@ namespace DFN3DModel
 			List<Tuple<Mesh, string, List<DFNModel.DFNPartType>>> ret = new List<Tuple<Mesh, string, List<DFNModel.DFNPartType>>>();
 			if (Geometry.Any())
 			{
-				if ((Geometry.First() as Mesh) is Mesh m)
+				if (Geometry.First() is Mesh m)
 				{
 					ret.Add(Tuple.Create(m, DFNPropertyID, new List<DFNModel.DFNPartType>()));
 				}

@@ -421,8 +421,8 @@ namespace DFN3DModel
 					_DFNItems.Last().CloneID(dfn);
 			}
 
-			BoxMin = (dother.BoxMin as Point3D).Clone() as Point3D;
-			BoxMax = (dother.BoxMax as Point3D).Clone() as Point3D;
+			BoxMin = dother.BoxMin.Clone() as Point3D;
+			BoxMax = dother.BoxMax.Clone() as Point3D;
 		}
 	}
 }
