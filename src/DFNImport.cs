@@ -32,7 +32,7 @@ namespace DFN3DModel
             {
                 return Path.GetExtension(filename) == file_extension;
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
 
@@ -115,14 +115,12 @@ namespace DFN3DModel
                 // each pass leaves it unchanged.
                 dict[key].Colour = e.Color;
                 
-                var eb = e as BlockReference;
-
-                if (eb != null && p_reader.Blocks.Contains(eb.BlockName))
+                if (br != null && p_reader.Blocks.Contains(br.BlockName))
                 {
-                    var block = p_reader.Blocks[eb.BlockName];
+                    var block = p_reader.Blocks[br.BlockName];
                     // Blocks is keyed by Block, so several references to the same block keep only
                     // the last one.
-                    dict[key].Blocks[block] = eb;
+                    dict[key].Blocks[block] = br;
                 }
             }
 
@@ -132,9 +130,9 @@ namespace DFN3DModel
             {
                 var layer_nm = ed.Key;
                 // All entities of one group are merged into a single unwelded mesh.
-                var meh = ((ed.Value).ToUnWeldMesh(Mesh.natureType.Plain));
+                var mesh = ed.Value.ToUnWeldMesh(Mesh.natureType.Plain);
 
-                if (meh.Triangles != null && meh.Triangles.Any())
+                if (mesh.Triangles != null && mesh.Triangles.Any())
                 {
                     // Drops the last 8 characters of the key, which is the length of a hex colour
                     // name such as "ff1e90ff". "Set1ff1e90ff" gives the prefix "Set1".
@@ -142,13 +140,13 @@ namespace DFN3DModel
                     // One NameUtility instance serves every group in this import.
                     var newprefix = n.TryGetUniqueName(prefix);
                     var unq_nm = n.AddOrMakeUniqueName(prefix, newprefix);
-                    meh.LayerName = unq_nm;
+                    mesh.LayerName = unq_nm;
 
-                    meh.Translate(offset);
-                    dict[layer_nm].MeshEntities.Add(meh);
+                    mesh.Translate(offset);
+                    dict[layer_nm].MeshEntities.Add(mesh);
                     dict[layer_nm].Name = unq_nm;
                     // Each disjoint piece of the merged mesh counts as one fracture.
-                    var num_fractures = meh.SplitDisjoint().Count();
+                    var num_fractures = mesh.SplitDisjoint().Count();
 
                     if (dict.ContainsKey(layer_nm))
                     {
@@ -204,17 +202,17 @@ namespace DFN3DModel
                 }
             }
 
-            var meh = (ents).ToUnWeldMesh(Mesh.natureType.Plain);
+            var mesh = ents.ToUnWeldMesh(Mesh.natureType.Plain);
 
             // A file whose entities give no triangles is treated as a failed import.
-            if (meh == null || !meh.Triangles.Any())
+            if (mesh == null || !mesh.Triangles.Any())
             {
                 return false;
             }
             
-            meh.LayerName = Path.GetFileName(filename);
-            meh.Translate(offset);
-            dfns.Add(meh);
+            mesh.LayerName = Path.GetFileName(filename);
+            mesh.Translate(offset);
+            dfns.Add(mesh);
 
             return dfns.Any();
         }
@@ -249,16 +247,16 @@ namespace DFN3DModel
                 }
             }
 
-            var meh = ents.ToUnWeldMesh(Mesh.natureType.Plain);
+            var mesh = ents.ToUnWeldMesh(Mesh.natureType.Plain);
 
-            if (meh == null || !meh.Triangles.Any())
+            if (mesh == null || !mesh.Triangles.Any())
             {
                 return false;
             }
             
-            meh.LayerName = Path.GetFileName(filename);
-            meh.Translate(offset);
-            dfns.Add(meh);
+            mesh.LayerName = Path.GetFileName(filename);
+            mesh.Translate(offset);
+            dfns.Add(mesh);
 
             return dfns.Any();
         }
