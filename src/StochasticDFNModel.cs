@@ -66,8 +66,8 @@ namespace DFN3DModel
         public bool DoExtentsSpan(Point3D bmin, Point3D bmax)
         {
             // True only when the given box lies wholly inside _OuterBox, faces included.
-            var (res3, res4) = IsExtentsOK(bmin, bmax);
-            return res3 && res4;
+            var (min_is_smaller, max_is_bigger) = IsExtentsOK(bmin, bmax);
+            return min_is_smaller && max_is_bigger;
         }
 
         /// <summary>
@@ -130,8 +130,7 @@ namespace DFN3DModel
             // True only when the parent exists and has both corners.
             return 
                 _ParentModel?.BoxMin != null &&
-                _ParentModel?.BoxMax != null
-                ? true : false;
+                _ParentModel?.BoxMax != null;
         }
 
         protected void SetExtents()
@@ -396,8 +395,8 @@ namespace DFN3DModel
                         try
                         {
                             Plane circleCentPlane;
-                            double circuldiam;
-                            Utility.FitCircle(r.Vertices, out circleCentPlane, out circuldiam);
+                            double circleDiam;
+                            Utility.FitCircle(r.Vertices, out circleCentPlane, out circleDiam);
 
                             var m = circleCentPlane.AxisX.Clone() as Vector3D;
                             var n = circleCentPlane.AxisY.Clone() as Vector3D;
@@ -506,13 +505,13 @@ namespace DFN3DModel
             foreach(var p in pts)
             {
                 // Bounds are inclusive, so points on a face count as inside.
-                var tmp =
+                var p_is_inside =
                     ref_min.X <= p.X && p.X <= ref_max.X &&
                     ref_min.Y <= p.Y && p.Y <= ref_max.Y &&
                     ref_min.Z <= p.Z && p.Z <= ref_max.Z;
 
-                is_outside &= !tmp;
-                is_inside &= tmp;
+                is_outside &= !p_is_inside;
+                is_inside &= p_is_inside;
             }
 
             // If all points are outside and no overlap then wholly entity is outside
@@ -667,9 +666,7 @@ namespace DFN3DModel
                     // later indices. An object that is not a T is added as null.
                     if (xDoc.ArbitraryData.ContainsKey("<!DFN>" + ID + xml_tag + i.ToString()))
                     {
-                        var feo = xDoc.ArbitraryData["<!DFN>" + ID + xml_tag + i.ToString()];
-                        var fea = feo as T;
-                        list_ents.Add(fea);
+                        list_ents.Add(xDoc.ArbitraryData["<!DFN>" + ID + xml_tag + i.ToString()] as T);
                     }
                 }
             }
