@@ -423,7 +423,7 @@ namespace DFN3DModel
 				// circularly symmetric.
 				double X = rnd.NextDouble();
 				double co = Math.Acos(cosCo);
-				double i_a = X * 2.0 * Math.PI;
+				double i_a = X * M_TWOPI;
 				// The mean orientation becomes the two angles of the rotation M: _lat the azimuth
 				// and _long the elevation of the mean pole. Example: MeanDip 36 and MeanDipDir 135
 				// give _lat = 315 degrees and _long = 54 degrees, both in radians; _lat is wrapped
@@ -446,11 +446,11 @@ namespace DFN3DModel
 				tempCo[1] = Math.Sin(i_a) * Math.Sin(co);
 				tempCo[2] = Math.Cos(co);
 
-				double[] _distribution = d3.Matrix.Multiply(M, tempCo);
+				double[] pole = d3.Matrix.Multiply(M, tempCo);
 
 				// Asin of the z component gives the elevation of the rotated vector, in [-π/2,
 				// π/2].
-				double dip = Math.Asin(_distribution[2]);
+				double dip = Math.Asin(pole[2]);
 				var dipDir = 0.0;
 
 				// A vertical vector has no defined azimuth, so its dip direction stays 0.
@@ -458,7 +458,7 @@ namespace DFN3DModel
 				// by π.
 				if (dip != (Math.PI / 2.0))
 				{
-					dipDir = Math.Atan2(_distribution[1], _distribution[0]);
+					dipDir = Math.Atan2(pole[1], pole[0]);
 
 					if (dipDir < Math.PI)
 						dipDir += Math.PI;
@@ -738,17 +738,17 @@ namespace DFN3DModel
 			//
 			//	Create default model
 			//
-			var nameMin = _ParentModel.BoxMin;
-			var nameMax = _ParentModel.BoxMax;
-			var nameSz = new d3.Size3D(nameMin, nameMax);
+			var boxMin = _ParentModel.BoxMin;
+			var boxMax = _ParentModel.BoxMax;
+			var boxSize = new d3.Size3D(boxMin, boxMax);
 			// Default fracture dimensions are a fifth of the parent box's X and Y sizes. Example:
 			// a 50 by 20 box gives mean dimensions 10 and 4.
-			double width = nameSz.X / 5.0;
-			double height = nameSz.Y / 5.0;
+			double width = boxSize.X / 5.0;
+			double height = boxSize.Y / 5.0;
 			double delta, min, max;
 
 			// The initial location is the center of the parent box.
-			InitialLocation = (nameMin + nameMax) / 2.0;
+			InitialLocation = (boxMin + boxMax) / 2.0;
 			// SetExtents must run before the sampler is built, because the sampler reads
 			// _OuterBoxMin and _OuterBoxMax.
 			SetExtents();
@@ -843,7 +843,7 @@ namespace DFN3DModel
 		private IList<Enty.Mesh> CreatePolygons()
 		{
 			// min number of fractures we have across all the (random) distributions
-			int minimum_count = (int)new List<double>() { _Length1_Samples.Count(), _Length2_Samples.Count(), _Location_Samples.Count(), _Dip_Samples.Count(), _DipDir_Samples.Count(), _Angle_Samples.Count() }.Min();
+			int minimum_count = new List<int>() { _Length1_Samples.Count(), _Length2_Samples.Count(), _Location_Samples.Count(), _Dip_Samples.Count(), _DipDir_Samples.Count(), _Angle_Samples.Count() }.Min();
 					   
 			List<Enty.Mesh> meshPolygons = new List<Enty.Mesh>();
 			for (int i = 0; i < minimum_count; i++)
@@ -872,7 +872,7 @@ namespace DFN3DModel
 					size1,
 					size2,
 					out IList<d3.Point3D> corners,
-					out Enty.ICurve polyliner);
+					out Enty.ICurve quadContour);
 
 				// A quad that cannot be built is skipped, so the polygon count can be lower than
 				// the sample count.
@@ -890,7 +890,7 @@ namespace DFN3DModel
 
 					// Non-rectangular shapes are fitted to the quad's outline after the box test,
 					// so that test always uses the rectangle's corners.
-					m = Shape == ShapeType.QUAD ? m : FitShapeAsMesh(Shape, polyliner, p, size1, size2);
+					m = Shape == ShapeType.QUAD ? m : FitShapeAsMesh(Shape, quadContour, p, size1, size2);
 
 					if (!m.IsValid())
 						continue;
@@ -903,7 +903,7 @@ namespace DFN3DModel
 				}
 				else
 				{
-					m = Shape == ShapeType.QUAD ? m : FitShapeAsMesh(Shape, polyliner, p, size1, size2);
+					m = Shape == ShapeType.QUAD ? m : FitShapeAsMesh(Shape, quadContour, p, size1, size2);
 					if (m.IsValid())
 						meshPolygons.Add(m);
 				}
