@@ -760,7 +760,7 @@ namespace DFN3DModel
                 // get dimensions
                 Region r = _Support_Regions[index];
 
-                Plane p = ((PlanarEntity)_Support_Regions[index]).Plane.Clone() as Plane;
+                Plane p = r.Plane.Clone() as Plane;
                 GetSizeOnPlane(r.BoxMin, r.BoxMax, p, out Point2D p_min, out Point2D p_max);
 
                 double X = p_min.X - Dimension1;
@@ -810,15 +810,13 @@ namespace DFN3DModel
                         if (!_ParentModel.ClipDFNsToBoundingBox)
                         {
                             mesh = Shape == ShapeType.QUAD ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
-                            var pm = mesh;
-                            if (pm.IsValid())
-                                pl.Add(pm);
+                            if (mesh.IsValid())
+                                pl.Add(mesh);
                             x += d_dim_b;
                             continue;
                         }
 
-                        var (contained, outside) = ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
-                        var wholey_inside = contained;
+                        var (wholly_inside, outside) = ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
 
                         // A fracture with every corner outside the box is skipped. Fully inside,
                         // it is kept as is. Crossing the boundary, it is clipped to the volume and
@@ -838,7 +836,7 @@ namespace DFN3DModel
                         }
 
                         // Now we have a polygon entirely enclosed or crossing the domain.
-                        if (wholey_inside)
+                        if (wholly_inside)
                             pl.Add(mesh);
                         else
                         {
@@ -868,7 +866,7 @@ namespace DFN3DModel
                 // get dimensions
                 Region r = _Support_Regions[index];
 
-                Plane p = ((PlanarEntity)_Support_Regions[index]).Plane.Clone() as Plane;
+                Plane p = r.Plane.Clone() as Plane;
                 GetSizeOnPlane(r.BoxMin, r.BoxMax, p, out Point2D p_min, out Point2D p_max);
 
                 double mean_length1 = Dimension1_DM.Distribution.Mean;
@@ -916,15 +914,13 @@ namespace DFN3DModel
                         if (!_ParentModel.ClipDFNsToBoundingBox)
                         {
                             mesh = Shape == ShapeType.QUAD ? mesh : FitShapeAsMesh(Shape, pc, p, d_dim_b, d_dim_a);
-                            var pm = mesh;
-                            if (pm.IsValid())
-                                pl.Add(pm);
+                            if (mesh.IsValid())
+                                pl.Add(mesh);
                             x += d_dim_b;
                             continue;
                         }
 
-                        (bool contained, bool outside) = ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
-                        var wholey_inside = contained;
+                        (bool wholly_inside, bool outside) = ArePointsInsideOutside(_OuterBoxMin, _OuterBoxMax, mesh_corners);
 
                         if (outside)
                         {
@@ -940,7 +936,7 @@ namespace DFN3DModel
                         }
 
                         // Now we have a polygon entirely enclosed or crossing the domain.
-                        if (wholey_inside)
+                        if (wholly_inside)
                             pl.Add(mesh);
                         else
                         {
