@@ -287,15 +287,13 @@ namespace DFN3DModel
                 {
                     if (VolumeClipsMesh(_OuterBox, m, out var m_clipped))
                     {
-                        var mB = SetCrossJointParts(
-                            m_clipped, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal);
-                        truncatedMesh.Add(mB);
+                        truncatedMesh.Add(SetCrossJointParts(
+                            m_clipped, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal));
                     }
                     continue;
                 }
-                var mA = SetCrossJointParts(
-                    m, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal);
-                truncatedMesh.Add(mA);
+                truncatedMesh.Add(SetCrossJointParts(
+                    m, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal));
             }
 
             // From here on the list holds only the re-classified surviving meshes.
@@ -815,7 +813,6 @@ namespace DFN3DModel
 
             foreach (var prop in enums_list)
             {
-                string type = prop.Item1;
                 var mesh_list = prop.Item2;
                 Color color = prop.Item3;
 
@@ -1120,9 +1117,8 @@ namespace DFN3DModel
             // With clipping off every mesh is accepted whole, wherever it lies.
             if (!_ParentModel.ClipDFNsToBoundingBox)
             {
-                var mB = SetCrossJointParts(
+                f_clipped = SetCrossJointParts(
                             f, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal);
-                f_clipped = mB;
                 return true;
             }
             var f_vertices = f?.Vertices?.ToList();
@@ -1132,16 +1128,14 @@ namespace DFN3DModel
                 return false;
             if (inside)
             {
-                var m = SetCrossJointParts(
+                f_clipped = SetCrossJointParts(
                     f, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal);
-                f_clipped = m;
             }
             else if (VolumeClipsMesh(_OuterBox, f,
                 out var m_clipped))
             {
-                var m = SetCrossJointParts(
+                f_clipped = SetCrossJointParts(
                     m_clipped, _BeddingNormal, _CrossJ1Normal, _CrossJ2Normal);
-                f_clipped = m;
             }
             return f_clipped != null;
         }
@@ -1154,15 +1148,15 @@ namespace DFN3DModel
             Solid refbox, Mesh m, out Mesh m_clipped)
         {
             var m_solid = m.ConvertToSolid();
-            var bP4 = Solid.Intersection(refbox, m_solid, 0.0);
-            var test = bP4 != null && bP4.Any();
+            var solid_intersections = Solid.Intersection(refbox, m_solid, 0.0);
+            var has_intersection = solid_intersections != null && solid_intersections.Any();
             m_clipped = null;
-            if (test)
+            if (has_intersection)
             {
-                var m2 = bP4.First().ConvertToMesh(false);
+                var m2 = solid_intersections.First().ConvertToMesh(false);
                 m_clipped = Aux.ToPlainMesh(m2);
             }
-            return test && 
+            return has_intersection && 
                 m_clipped != null && m_clipped.IsValid();
         }
 
@@ -1179,18 +1173,17 @@ namespace DFN3DModel
             var cjo2 = new List<IndexTriangle>();
             var colorTriangles = new List<ColorTriangle>();
             var vertices = m.Vertices.ToList();
-            var i = 0;
             foreach (var tr in m.Triangles)
             {
                 var p1 = m.Vertices[tr.V1].Clone() as Point3D;
                 var p2 = m.Vertices[tr.V2].Clone() as Point3D;
                 var p3 = m.Vertices[tr.V3].Clone() as Point3D;
-                var p4 = new Plane(p1, p2, p3); // get plane 
-                var p5 = new Vector3D(p4.Equation.X, p4.Equation.Y, p4.Equation.Z);
-                p5.Normalize();
-                var a_b = Vector3D.AngleBetween(p5, n_bedding);
-                var a_1 = Vector3D.AngleBetween(p5, n_crossJ1);
-                var a_2 = Vector3D.AngleBetween(p5, n_crossJ2);
+                var plane = new Plane(p1, p2, p3); // get plane 
+                var normal = new Vector3D(plane.Equation.X, plane.Equation.Y, plane.Equation.Z);
+                normal.Normalize();
+                var a_b = Vector3D.AngleBetween(normal, n_bedding);
+                var a_1 = Vector3D.AngleBetween(normal, n_crossJ1);
+                var a_2 = Vector3D.AngleBetween(normal, n_crossJ2);
 
                 double epsilon = 1e-2;
                 // Bedding is tested first, then CJ1, then CJ2, so a triangle close to several
@@ -1213,7 +1206,6 @@ namespace DFN3DModel
                     colorTriangles.Add(new ColorTriangle(tr.V1, tr.V2, tr.V3, _CrossJ2Color));
                     cjo2.Add(new IndexTriangle(tr.V1, tr.V2, tr.V3));
                 }
-                i++;
             }
             // create agg
             var m_agg = new Mesh();
